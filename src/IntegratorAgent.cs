@@ -1,7 +1,7 @@
 using ExternalIntegration.ExternalIntegratorHelper.GeneralUse;
 using ExternalIntegration.InterfaceIntegrationResult.v1;
 using ExternalIntegration.InterfaceModule;
-using AlneDex.Entities.Marketplace.ExternalIntegration;
+using NextWay.Entities.Marketplace.ExternalIntegration;
 using AlneDex.Services.Community.Contracts.Administration;
 using System;
 using System.Collections.Generic;
@@ -17,7 +17,10 @@ using Fenlalio.CommonLibrary.Exceptions;
 using Fenlalio.CommonLibrary.Helpers;
 using Fenlalio.CommonLibrary.SOA;
 using ExceptionExtensions = System.ExceptionExtensions;
-using ExternalIntegrationSettings = AlneDex.Entities.Marketplace.ExternalIntegration.ExternalIntegrationSettings;
+using ExternalIntegrationSettings = NextWay.Entities.Marketplace.ExternalIntegration.ExternalIntegrationSettings;
+using PlatformExternalItem = Fenlalio.CommonLibrary.Entities.Communications.PlatformExternalItem;
+using IntegrationStateEnum = Fenlalio.CommonLibrary.Entities.Communications.IntegrationStateEnum;
+using IntegrationTypeEnum = NextWay.Entities.Marketplace.ExternalIntegration.IntegrationTypeEnum;
 
 namespace ExternalIntegration.IntegratorAgent
 {
@@ -302,7 +305,7 @@ namespace ExternalIntegration.IntegratorAgent
                         // FastRetryDelay of 30 sets RetryDate to now + 30 s.
                         processItem.RetryDate = DateTime.UtcNow.AddSeconds(Convert.ToDouble(settings.FastRetryDelay));
                     }
-                    else if (settings.SlowRetryCounter != null && settings.SlowRetryDelay != null && processItem.RetryCounter < settings.SlowRetryDelay)
+                    else if (settings.SlowRetryCounter != null && settings.SlowRetryDelay != null && processItem.RetryCounter < settings.SlowRetryCounter)
                     {
                         processItem.RetryDate = DateTime.UtcNow.AddSeconds(Convert.ToDouble(settings.SlowRetryDelay));
                     }
@@ -655,7 +658,7 @@ namespace ExternalIntegration.IntegratorAgent
             settings.IntegrationData = originalSettings.IntegrationData;
             settings.Name = originalSettings.Name;
             settings.OperationUniqueName = originalSettings.OperationUniqueName;
-            settings.Type = originalSettings.Type;
+            settings.Type = IntegrationHelper.GetIntegrationType(originalSettings.Type);
             settings.CallbackEndpointURL = originalSettings.CallbackEndpointURL;
             settings.CatalogName = originalSettings.CatalogName;
 
