@@ -104,9 +104,7 @@ namespace ExternalIntegration.IntegratorAgent
                 });
             }
 
-            // CatalogVersion.Value throws InvalidOperationException when the item has no catalog
-            // version, so this log line requires one.
-            LogHelper.Instance.Info($"Get settings with following data: IntegrationType = {integrationType.ToString()}; OperationUniqueName = {processItem.OperationUniqueName}, CatalogName = {processItem.CatalogName}; CatalogVersion = {processItem.CatalogVersion.Value.ToString()}; CompanyCode = {processItem.CompanyCode}.");
+            LogHelper.Instance.Info($"Get settings with following data: IntegrationType = {integrationType.ToString()}; OperationUniqueName = {processItem.OperationUniqueName}, CatalogName = {processItem.CatalogName}; CatalogVersion = {processItem.CatalogVersion}; CompanyCode = {processItem.CompanyCode}.");
 
             // Replay path: when ContextData is present, the module is not called. The stored Data
             // items and the Success flag become the result.
@@ -123,9 +121,9 @@ namespace ExternalIntegration.IntegratorAgent
                 {
                     foreach (XmlNode xItem in newXElementData.ChildNodes)
                     {
-                        // Each child needs Key and Value elements. Dictionary.Add throws on a
-                        // duplicate key.
-                        data.Add(xItem["Key"].InnerXml, xItem["Value"].InnerXml);
+                        // Each child needs Key and Value elements, stored escaped, so their text is
+                        // read. Dictionary.Add throws on a duplicate key.
+                        data.Add(xItem["Key"].InnerText, xItem["Value"].InnerText);
                     }
                 }
 
@@ -239,13 +237,14 @@ namespace ExternalIntegration.IntegratorAgent
                                 }
                             }
 
-                            // A null IsRecurrent advances to the next setting, and so does true.
-                            // False keeps the current setting.
-                            if (result.Data["IsRecurrent"] == null)
+                            // A missing or null IsRecurrent advances to the next setting, and so
+                            // does true. False keeps the current setting.
+                            var isRecurrent = result.Data?.GetValueOrDefault("IsRecurrent");
+                            if (isRecurrent == null)
                             {
                                 processItem.ExternalIntegrationSetting = secondSetting.Id;
                             }
-                            if (result.Data["IsRecurrent"] != null && Convert.ToBoolean(result.Data["IsRecurrent"]))
+                            if (isRecurrent != null && Convert.ToBoolean(isRecurrent))
                             {
                                 processItem.ExternalIntegrationSetting = secondSetting.Id;
                             }
@@ -255,7 +254,7 @@ namespace ExternalIntegration.IntegratorAgent
 
                 // Items with no callback endpoint finish immediately. Otherwise they wait for the
                 // callback.
-                if (string.IsNullOrEmpty(settings.CallbackEndpointURL))
+                if (string.IsNullOrEmpty(settings?.CallbackEndpointURL))
                 {
                     processItem.State = IntegrationStateEnum.Finished;
                 }
@@ -376,19 +375,20 @@ namespace ExternalIntegration.IntegratorAgent
                         // The result is stored in ContextData in the same shape that the replay
                         // path at the top of this method parses. The next run then feeds this
                         // stored result to the handler without calling the module again. Only Data
-                        // items and Success are read back on replay, not ErrorMessage.
+                        // items and Success are read back on replay, not ErrorMessage. A null value
+                        // is left out, so the replay reads it as a missing key, not as "".
                         String ContextData = "<IntegrationResult><Data>";
 
                         if (result.Data != null)
                         {
-                            foreach (var key in result.Data.Keys)
+                            foreach (var key in result.Data.Keys.Where(key => result.Data[key] != null))
                             {
-                                ContextData += "<Item><Key>" + key + "</Key><Value>" + result.Data[key] + "</Value></Item>";
+                                ContextData += "<Item><Key>" + SecurityElement.Escape(key) + "</Key><Value>" + SecurityElement.Escape(Convert.ToString(result.Data[key])) + "</Value></Item>";
                             }
                         }
 
-                        // ErrorMessage goes through SecurityElement.Escape so that markup
-                        // characters inside it do not break LoadXml on replay.
+                        // Keys, values and ErrorMessage go through SecurityElement.Escape so that
+                        // markup characters inside them do not break LoadXml on replay.
                         ContextData += "</Data><Success>" + result.Success + "</Success><ErrorMessage>" + SecurityElement.Escape(result.ErrorMessage) + "</ErrorMessage></IntegrationResult>";
 
                         processItem.ContextData = ContextData;

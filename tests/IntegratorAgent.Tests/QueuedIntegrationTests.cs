@@ -56,6 +56,8 @@ namespace ExternalIntegration.IntegratorAgent.Tests
             TestStore.Save(setting);
             var item = TestStore.Item(1);
             item.ErrorMessage = "earlier failure";
+            // An item that names its setting needs no catalog version.
+            item.CatalogVersion = null;
             item.Persist();
             ScriptedModule.Behaviour = (i, s) => new IntegrationResult
             {
@@ -130,6 +132,7 @@ namespace ExternalIntegration.IntegratorAgent.Tests
         [InlineData("PLACE", "E1", null, "false", 2L)]
         [InlineData("PLACE", "E1", true, "false", 2L)]
         [InlineData("PLACE", "E1", false, "false", 1L)]
+        [InlineData("PLACE", "E1", "no key", "false", 2L)]
         [InlineData("PLACE", "GEN_PREVIEW", null, "false", 1L)]
         [InlineData("PLACE", null, null, "false", 1L)]
         [InlineData("JOUE", "E1", null, "false", 1L)]
@@ -141,7 +144,11 @@ namespace ExternalIntegration.IntegratorAgent.Tests
             setting.NextStateSetting = "FOLLOW_UP";
             TestStore.Save(setting);
             TestStore.Save(TestStore.Setting(2, "FOLLOW_UP"));
-            var data = new Dictionary<string, object> { { "IsRecurrent", isRecurrent } };
+            var data = new Dictionary<string, object>();
+            if (!Equals(isRecurrent, "no key"))
+            {
+                data["IsRecurrent"] = isRecurrent;
+            }
             if (externalIdentifier != null)
             {
                 data["ExternalIdentifier"] = externalIdentifier;
@@ -208,6 +215,27 @@ namespace ExternalIntegration.IntegratorAgent.Tests
             Assert.Equal(IntegrationStateEnum.Finished, stored.State);
             Assert.Equal(2L, stored.ExternalIntegrationSetting);
             Assert.Equal("E1", Assert.Single(RecordingHandler.Results).Item.ExternalIdentifier);
+        }
+
+        [Fact]
+        public void ReplayReadsBackMarkupAndANullIsRecurrent()
+        {
+            TestStore.Create();
+            var setting = TestStore.Setting(1);
+            setting.NextStateSetting = "FOLLOW_UP";
+            TestStore.Save(setting);
+            TestStore.Save(TestStore.Setting(2, "FOLLOW_UP"));
+            ScriptedModule.Behaviour = (i, s) => new IntegrationResult { Success = true, Data = new Dictionary<string, object> { { "ExternalIdentifier", "<E1> & 2" }, { "IsRecurrent", null } } };
+            RecordingHandler.Throw = true;
+            var item = TestStore.Item(1);
+            Run(item);
+            RecordingHandler.Throw = false;
+
+            var stored = Run(item);
+
+            Assert.Equal(IntegrationStateEnum.Finished, stored.State);
+            Assert.Equal("<E1> & 2", stored.ExternalIdentifier);
+            Assert.Equal(2L, stored.ExternalIntegrationSetting);
         }
 
         [Fact]
