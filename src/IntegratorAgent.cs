@@ -381,7 +381,7 @@ namespace ExternalIntegration.IntegratorAgent
 
                         if (result.Data != null)
                         {
-                            foreach (var key in result.Data.Keys.Where(key => result.Data[key] != null))
+                            foreach (var key in result.Data.Keys.Where(dataKey => result.Data[dataKey] != null))
                             {
                                 ContextData += "<Item><Key>" + SecurityElement.Escape(key) + "</Key><Value>" + SecurityElement.Escape(Convert.ToString(result.Data[key])) + "</Value></Item>";
                             }
