@@ -35,8 +35,8 @@ namespace ExternalIntegration.IntegratorAgent
         public IntegratorAgent()
         {
             resultForHandler = new HandlerIntegrationResult();
-            resultForHandler.Integration = (IModuleIntegrationResult)new IntegrationResult();
-            resultForHandler.Validation = (IModuleValidatorResult)new ValidatorResult();
+            resultForHandler.Integration = new IntegrationResult();
+            resultForHandler.Validation = new ValidatorResult();
         }
 
         #endregion
@@ -104,7 +104,7 @@ namespace ExternalIntegration.IntegratorAgent
                 });
             }
 
-            LogHelper.Instance.Info($"Get settings with following data: IntegrationType = {integrationType.ToString()}; OperationUniqueName = {processItem.OperationUniqueName}, CatalogName = {processItem.CatalogName}; CatalogVersion = {processItem.CatalogVersion}; CompanyCode = {processItem.CompanyCode}.");
+            LogHelper.Instance.Info($"Get settings with following data: IntegrationType = {integrationType}; OperationUniqueName = {processItem.OperationUniqueName}, CatalogName = {processItem.CatalogName}; CatalogVersion = {processItem.CatalogVersion}; CompanyCode = {processItem.CompanyCode}.");
 
             // Replay path: when ContextData is present, the module is not called. The stored Data
             // items and the Success flag become the result.
@@ -163,7 +163,7 @@ namespace ExternalIntegration.IntegratorAgent
                 result.ErrorMessage = string.Format("Unable to find settings for the following parameters: RequestUniqueIdentifier = {0}, IntegrationType = {1} and OperationUniqueName = {2}.", processItem.InternalIdentifier, integrationType, processItem.OperationUniqueName);
             }
 
-            LogHelper.Instance.Info($"Processing result with sucess value of {result.Success.ToString()} from module {settings?.IntegrationModuleName}.");
+            LogHelper.Instance.Info($"Processing result with sucess value of {result.Success} from module {settings?.IntegrationModuleName}.");
 
             bool responseReceived = false;
 
