@@ -46,50 +46,50 @@ namespace ExternalIntegration.IntegratorAgent
         /// </summary>
         public static ExternalIntegrationSettings GetExternalIntegrationSettings(NextWay.Entities.Marketplace.ExternalIntegration.ExternalIntegrationSettings settings)
         {
-            ExternalIntegrationSettings lisettings = new ExternalIntegrationSettings();
+            ExternalIntegrationSettings integrationSettings = new ExternalIntegrationSettings();
 
-            lisettings.CompanyCode = settings.CompanyCode;
-            lisettings.EndpointURL = settings.EndpointURL;
-            lisettings.CallbackEndpointURL = settings.CallbackEndpointURL;
-            lisettings.IntegrationModulePath = settings.IntegrationModulePath;
-            lisettings.IntegrationModuleName = settings.IntegrationModuleName;
-            lisettings.InterfaceModelsPath = settings.InterfaceModelsPath;
-            lisettings.InterfaceModelsName = settings.InterfaceModelsName;
-            lisettings.InterfaceIntegrationResultPath = settings.InterfaceIntegrationResultPath;
-            lisettings.InterfaceIntegrationResultName = settings.InterfaceIntegrationResultName;
-            lisettings.Name = settings.Name;
-            lisettings.OperationUniqueName = settings.OperationUniqueName;
-            lisettings.Type = GetIntegrationType(settings.Type);
-            lisettings.CatalogName = settings.CatalogName;
-            lisettings.IntegrationData = settings.IntegrationData;
+            integrationSettings.CompanyCode = settings.CompanyCode;
+            integrationSettings.EndpointURL = settings.EndpointURL;
+            integrationSettings.CallbackEndpointURL = settings.CallbackEndpointURL;
+            integrationSettings.IntegrationModulePath = settings.IntegrationModulePath;
+            integrationSettings.IntegrationModuleName = settings.IntegrationModuleName;
+            integrationSettings.InterfaceModelsPath = settings.InterfaceModelsPath;
+            integrationSettings.InterfaceModelsName = settings.InterfaceModelsName;
+            integrationSettings.InterfaceIntegrationResultPath = settings.InterfaceIntegrationResultPath;
+            integrationSettings.InterfaceIntegrationResultName = settings.InterfaceIntegrationResultName;
+            integrationSettings.Name = settings.Name;
+            integrationSettings.OperationUniqueName = settings.OperationUniqueName;
+            integrationSettings.Type = GetIntegrationType(settings.Type);
+            integrationSettings.CatalogName = settings.CatalogName;
+            integrationSettings.IntegrationData = settings.IntegrationData;
 
             if(settings.CatalogVersion != null)
             {
                 // The explicit cast unwraps the nullable after the null check; without the check a
                 // null value would throw.
-                lisettings.CatalogVersion = (int)settings.CatalogVersion;
+                integrationSettings.CatalogVersion = (int)settings.CatalogVersion;
             }
 
             // Each nullable retry value is copied only when set; a null leaves the default already
             // held by the new settings object rather than overwriting it.
             if (settings.FastRetryCounter != null)
             {
-                lisettings.FastRetryCounter = (int)settings.FastRetryCounter;
+                integrationSettings.FastRetryCounter = (int)settings.FastRetryCounter;
             }
 
             if (settings.FastRetryDelay != null)
             {
-                lisettings.FastRetryDelay = (int)settings.FastRetryDelay;
+                integrationSettings.FastRetryDelay = (int)settings.FastRetryDelay;
             }
 
             if (settings.SlowRetryCounter != null)
             {
-                lisettings.SlowRetryCounter = (int)settings.SlowRetryCounter;
+                integrationSettings.SlowRetryCounter = (int)settings.SlowRetryCounter;
             }
 
             if (settings.SlowRetryDelay != null)
             {
-                lisettings.SlowRetryDelay = (int)settings.SlowRetryDelay;
+                integrationSettings.SlowRetryDelay = (int)settings.SlowRetryDelay;
             }
 
             // The check is on AuthenticationSettingsId, but the mapper reads
@@ -99,15 +99,15 @@ namespace ExternalIntegration.IntegratorAgent
             {
                 // When no id is set, AuthenticationSettings on the result is left unassigned and
                 // modules must handle its absence.
-                lisettings.AuthenticationSettings = GetExternalIntegrationAuthentication(settings.AuthenticationSettings);
+                integrationSettings.AuthenticationSettings = GetExternalIntegrationAuthentication(settings.AuthenticationSettings);
             }
 
             // UserName and Password are copied as stored, without the decryption applied to the
             // authentication settings' passwords.
-            lisettings.UserName = settings.UserName;
-            lisettings.Password = settings.Password;
+            integrationSettings.UserName = settings.UserName;
+            integrationSettings.Password = settings.Password;
 
-            return lisettings;
+            return integrationSettings;
         }
 
 
