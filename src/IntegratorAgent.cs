@@ -116,10 +116,10 @@ namespace ExternalIntegration.IntegratorAgent
 
                 doc.LoadXml(processItem.ContextData);
 
-                XmlElement newXElementData = doc["IntegrationResult"]["Data"];
-                if (newXElementData.ChildNodes != null)
+                XmlElement dataElement = doc["IntegrationResult"]["Data"];
+                if (dataElement.ChildNodes != null)
                 {
-                    foreach (XmlNode xItem in newXElementData.ChildNodes)
+                    foreach (XmlNode xItem in dataElement.ChildNodes)
                     {
                         // Each child needs Key and Value elements, stored escaped, so their text is
                         // read. Dictionary.Add throws on a duplicate key.
@@ -377,21 +377,21 @@ namespace ExternalIntegration.IntegratorAgent
                         // stored result to the handler without calling the module again. Only Data
                         // items and Success are read back on replay, not ErrorMessage. A null value
                         // is left out, so the replay reads it as a missing key, not as "".
-                        String ContextData = "<IntegrationResult><Data>";
+                        string contextData = "<IntegrationResult><Data>";
 
                         if (result.Data != null)
                         {
                             foreach (var key in result.Data.Keys.Where(dataKey => result.Data[dataKey] != null))
                             {
-                                ContextData += "<Item><Key>" + SecurityElement.Escape(key) + "</Key><Value>" + SecurityElement.Escape(Convert.ToString(result.Data[key])) + "</Value></Item>";
+                                contextData += "<Item><Key>" + SecurityElement.Escape(key) + "</Key><Value>" + SecurityElement.Escape(Convert.ToString(result.Data[key])) + "</Value></Item>";
                             }
                         }
 
                         // Keys, values and ErrorMessage go through SecurityElement.Escape so that
                         // markup characters inside them do not break LoadXml on replay.
-                        ContextData += "</Data><Success>" + result.Success + "</Success><ErrorMessage>" + SecurityElement.Escape(result.ErrorMessage) + "</ErrorMessage></IntegrationResult>";
+                        contextData += "</Data><Success>" + result.Success + "</Success><ErrorMessage>" + SecurityElement.Escape(result.ErrorMessage) + "</ErrorMessage></IntegrationResult>";
 
-                        processItem.ContextData = ContextData;
+                        processItem.ContextData = contextData;
 
 
                     }
